@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using System.Xml.Serialization;
+
+namespace Keysight.SmartInstaller.Models.Manifest;
+
+public class PrepareUpdate
+{
+    [XmlElement("Action")]
+    public List<ActionElement> Actions { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Keysight.SmartInstaller.ViewModels.Pages;
+
+public class FailedViewModel : PageViewModelBase
+{
+    public override bool Display => false;
+}

@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace Keysight.SmartInstaller.ViewModels
+{
+    public class ViewModelBase : ReactiveObject
+    {
+    }
+}
