@@ -8,7 +8,7 @@ namespace Keysight.SmartInstaller.Helpers;
 
 public static class DialogHelper
 {
-    public static async Task<ButtonResult> CreateDialog(string title, string message, ButtonEnum buttons)
+    public static async Task<ButtonResult> CreateDialog(string title, string message, ButtonEnum buttons = ButtonEnum.Ok)
     {
         return await Dispatcher.UIThread.InvokeAsync(async () =>
         {

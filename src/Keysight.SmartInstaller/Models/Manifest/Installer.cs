@@ -49,6 +49,7 @@ public class Installer
     {
         var serializer = new XmlSerializer(typeof(Installer));
         var config = (Installer)serializer.Deserialize(stream);
+        config.Options.ForEach(option => option.Reevaluate());
         return config;
     }
 

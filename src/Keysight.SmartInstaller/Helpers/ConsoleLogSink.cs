@@ -1,0 +1,22 @@
+using System;
+using Avalonia.Logging;
+
+namespace Keysight.SmartInstaller.Helpers;
+
+/// <summary>
+/// The installer's log: each line to the console, debug lines only with --verbose.
+/// </summary>
+public class ConsoleLogSink(bool verbose) : ILogSink
+{
+    public bool IsEnabled(LogEventLevel level, string area) => verbose || level > LogEventLevel.Debug;
+
+    public void Log(LogEventLevel level, string area, object source, string messageTemplate)
+    {
+        if (!IsEnabled(level, area))
+            return;
+        Console.WriteLine(level >= LogEventLevel.Warning ? $"{level}: {messageTemplate}" : messageTemplate);
+    }
+
+    public void Log(LogEventLevel level, string area, object source, string messageTemplate, params object[] propertyValues)
+        => Log(level, area, source, messageTemplate);
+}
