@@ -138,10 +138,12 @@ public class OptionsViewModel : PageViewModelBase
                 }
             });
 
-        this.WhenAnyValue(x => x.CleanInstall)
+        this.WhenAnyValue(x => x.CleanInstall).Skip(1)
             .Subscribe(clean =>
             {
                 context.InstallConfiguration.Clean = clean;
+                if (IsUninstall)
+                    CanNavigateNext = clean;
 
             });
 
@@ -211,6 +213,7 @@ public class OptionsViewModel : PageViewModelBase
             {
                 context.InstallConfiguration.Options = GroupedOptionsList
                     .SelectMany(g => g.Options)
+                    .Where(o => o.IsDefault)
                     .ToList();
             }).DisposeWith(disposables);
         });

@@ -120,6 +120,7 @@ public class PreOptionsViewModel : PageViewModelBase
         if (result == MsBox.Avalonia.Enums.ButtonResult.No)
         {
             CleanInstall = false;
+            IsUpgrade = true;
             context.InstallConfiguration.Clean = false;
         }
     }

@@ -11,6 +11,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Logging;
 using Avalonia.ReactiveUI;
+using Avalonia.Threading;
 using Keysight.SmartInstaller.Helpers;
 using Keysight.SmartInstaller.Models;
 using Keysight.SmartInstaller.Models.Manifest;
@@ -92,6 +93,53 @@ public class InstallViewModel : PageViewModelBase
     }
 
     public LaunchOnExit LaunchOnExit { get; set; }
+
+    public InstallViewModel(InstallationContext context, InstallService installService, ILogSink log)
+    {
+        _context = context;
+        _installService = installService;
+        _uninstalling = context.InstallConfiguration.IsUninstall;
+        Log = log;
+        Title = _uninstalling ? $"Uninstalling {context.Installer.Name}" : $"Installing {context.Installer.Name}";
+        Description = _uninstalling
+            ? $"Please wait while {context.Installer.Name} is removed from your computer."
+            : $"Please wait while {context.Installer.Name} is installed on your computer.";
+        LaunchOnExit = context.Installer.LaunchOnExit;
+        LogMessages = new ObservableCollection<LogMessage>();
+        SelectedMessages = new ObservableCollection<LogMessage>();
+        CopyCommand = ReactiveCommand.CreateFromTask(CopyToClipboardAsync);
+
+        this.WhenActivated((CompositeDisposable _) =>
+        {
+            Task.Run(() => _installService.Run(OnLogged)).ContinueWith(task => Dispatcher.UIThread.Post(() =>
+            {
+                var exception = task.Exception?.InnerException;
+                if (exception == null)
+                    Success();
+                else
+                    Fail(exception);
+
+                if (exception is DotNetInstallException && !_context.InstallConfiguration.Quiet)
+                    ManualInstallDotnet();
+                Completed?.Invoke(this, exception == null);
+            }));
+        });
+    }
+
+    /// <summary>
+    /// A log line of the platform installer, shown (on the UI thread) through the method of its kind.
+    /// </summary>
+    private void OnLogged(LogMessage message) => Dispatcher.UIThread.Post(() =>
+    {
+        if (message.IsHeader)
+            LogHeader(message.Message);
+        else if (message.LogLevel == LogEventLevel.Error)
+            LogError(message.Message);
+        else if (message.LogLevel == LogEventLevel.Warning)
+            LogWarning(message.Message);
+        else if (message.LogLevel != LogEventLevel.Debug || _context.InstallConfiguration.Verbose)
+            LogInfo(message.Message);
+    });
 
 
     public async void ManualInstallDotnet()
