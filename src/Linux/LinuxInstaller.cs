@@ -315,6 +315,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
                 StartupWMClass={Path.GetFileNameWithoutExtension(shortcut.Executable)}
                 Terminal=false
                 """;
+                Directory.CreateDirectory(Path.GetDirectoryName(GetShortcutInstallPath(shortcut))!);
                 File.WriteAllText(GetShortcutInstallPath(shortcut), entry);
 
                 if (shortcut.FileAssociations != null && shortcut.FileAssociations.Any())
