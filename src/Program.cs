@@ -1,5 +1,6 @@
 using System;
 using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Logging;
 using Avalonia.ReactiveUI;
 using Keysight.SmartInstaller.Helpers;
@@ -26,7 +27,11 @@ public static class Program
         context.Load(installer);
 
         var services = CreateServices(context, installer, resourceExtractor, log);
-        BuildAvaloniaApp(services).StartWithClassicDesktopLifetime(args);
+        // --quiet shows no window, so it needs no display either.
+        var builder = context.InstallConfiguration.Quiet
+            ? AppBuilder.Configure(() => new App(services)).UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI()
+            : BuildAvaloniaApp(services);
+        builder.StartWithClassicDesktopLifetime(args);
     }
 
     /// <summary>

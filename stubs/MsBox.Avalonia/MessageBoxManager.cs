@@ -1,6 +1,5 @@
 // Stand-in for the MessageBox.Avalonia package (not served by the registry): the calls the installer makes,
 // a modal Avalonia window with a title, a text and a row of buttons, answering the button clicked.
-using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Layout;
@@ -57,16 +56,7 @@ namespace MsBox.Avalonia
                 };
                 buttonRow.Children.Add(button);
             }
-            var shown = owner is { IsVisible: true } ? window.ShowDialog(owner) : ShowAlone(window);
-            return shown.ContinueWith(_ => answer, TaskScheduler.FromCurrentSynchronizationContext());
-        }
-
-        private static Task ShowAlone(Window window)
-        {
-            var closed = new TaskCompletionSource();
-            window.Closed += (_, _) => closed.SetResult();
-            window.Show();
-            return closed.Task;
+            return window.ShowDialog(owner).ContinueWith(_ => answer, TaskScheduler.FromCurrentSynchronizationContext());
         }
     }
 }
