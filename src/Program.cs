@@ -27,11 +27,7 @@ public static class Program
         context.Load(installer);
 
         var services = CreateServices(context, installer, resourceExtractor, log);
-        // --quiet shows no window, so it needs no display either.
-        var builder = context.InstallConfiguration.Quiet
-            ? AppBuilder.Configure(() => new App(services)).UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI()
-            : BuildAvaloniaApp(services);
-        builder.StartWithClassicDesktopLifetime(args);
+        BuildAvaloniaApp(services, context.InstallConfiguration.Quiet).StartWithClassicDesktopLifetime(args);
     }
 
     /// <summary>
@@ -57,8 +53,10 @@ public static class Program
             .BuildServiceProvider();
     }
 
-    public static AppBuilder BuildAvaloniaApp(IServiceProvider services)
-        => AppBuilder.Configure(() => new App(services))
-            .UsePlatformDetect()
-            .UseReactiveUI();
+    public static AppBuilder BuildAvaloniaApp(IServiceProvider services, bool quiet)
+    {
+        var builder = AppBuilder.Configure(() => new App(services)).UseReactiveUI();
+        // --quiet shows no window, so it needs no display either.
+        return quiet ? builder.UseHeadless(new AvaloniaHeadlessPlatformOptions()) : builder.UsePlatformDetect();
+    }
 }
