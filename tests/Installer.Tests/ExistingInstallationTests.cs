@@ -29,19 +29,6 @@ public class ExistingInstallationTests
     }
 
     [Fact]
-    public void CleanReinstallRemovesTheOldInstallationFirst()
-    {
-        var (payload, destination) = Installed();
-        var leftover = Path.Combine(destination, "leftover.txt");
-        File.WriteAllText(leftover, "from the old installation");
-
-        Payload.Run(payload, "--quiet", "--clean");
-
-        Assert.False(File.Exists(leftover));
-        Assert.True(File.Exists(Path.Combine(destination, "Packages/CorePlugins/CorePlugins.txt")));
-    }
-
-    [Fact]
     public void UninstallWithCleanRemovesFolderShortcutsAndRegistration()
     {
         var (payload, destination) = Installed();

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Keysight.SmartInstaller.Helpers;
+using Keysight.SmartInstaller.Models;
 using Keysight.SmartInstaller.ViewModels;
 using Keysight.SmartInstaller.ViewModels.Pages;
 using Microsoft.Extensions.DependencyInjection;
@@ -98,5 +100,30 @@ public class WizardTests
         Assert.Equal("1.2.0", preOptions.ExistingInstallationVersion);
         Assert.Equal($"({destination})", preOptions.ExistingInstallerLocation);
         Assert.True(preOptions.IsUpgrade);
+    }
+
+    [AvaloniaFact]
+    public void QuietRunOnAnExistingInstallationKeepsItsCommandLine()
+    {
+        var payload = Payload.Create();
+        var old = System.IO.Path.Combine(payload, "Old");
+        Payload.Run(payload, "--quiet", "--dest", old);
+        var leftover = System.IO.Path.Combine(old, "leftover.txt");
+        System.IO.File.WriteAllText(leftover, "from the old installation");
+        var destination = System.IO.Path.Combine(payload, "New");
+
+        // As App's quiet path: the window's view model (its lock and Exit), then the Install page activated.
+        var services = Services(payload, "--quiet", "--clean", "--dest", destination);
+        services.GetRequiredService<MainWindowViewModel>();
+        var install = services.GetRequiredService<InstallViewModel>();
+        var frame = new DispatcherFrame();
+        install.Completed += (_, _) => frame.Continue = false;
+        install.Activator.Activate();
+        Dispatcher.UIThread.PushFrame(frame);
+
+        Assert.Equal(ProgressState.Success, install.State);
+        Assert.False(System.IO.File.Exists(leftover));
+        Assert.True(System.IO.File.Exists(System.IO.Path.Combine(destination, "Packages/CorePlugins/CorePlugins.txt")));
+        Assert.Equal(destination, Payload.Load(payload).Context.InstallConfiguration.ExistingInstallation.Location);
     }
 }

@@ -186,7 +186,8 @@ namespace Keysight.SmartInstaller.ViewModels
                Pages.Insert(1, serviceProvider.GetRequiredService<LicenseViewModel>());
             }
 
-            if (HasPreOptions && !IsUninstall)
+            // A quiet run shows no page, and PreOptions would put its own choices over the command line's.
+            if (HasPreOptions && !IsUninstall && !_context.InstallConfiguration.Quiet)
             {
                 var optionsPage = Pages.FirstOrDefault(x => x.GetType() == typeof(OptionsViewModel));
                 
