@@ -138,6 +138,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
             int installResult = ProcessHelpers.Exec("bash", $"\"{dotnetInstallerScriptName}\" --runtime dotnet --version 9.0.10", LogDebug);
             if (installResult != 0)
                 throw new Exception("Could not install .NET");
+            PatchRcFile();
         }
 
         private bool FindDotnet(InstallationContext context, out string path)
