@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Logging;
@@ -19,6 +20,9 @@ public static class Program
     {
         var arguments = new ArgumentCollection(args);
         ILogSink log = new ConsoleLogSink(arguments.Contains("verbose"));
+        // Extract makes the payload's temporary folder the current directory, so a relative --dest is taken from here first.
+        if (arguments.GetOrDefault("dest") is { Value: not null } dest)
+            dest.Values[^1] = Path.GetFullPath(dest.Value);
         var resourceExtractor = new ResourceExtractor();
         resourceExtractor.Extract();
 
