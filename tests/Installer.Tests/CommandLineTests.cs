@@ -30,6 +30,14 @@ public class CommandLineTests
     }
 
     [Fact]
+    public void LoadStopsOnAMissingConfigurationOrAnUnknownBitness()
+    {
+        Assert.Throws<FileNotFoundException>(() => Payload.Load(Directory.CreateTempSubdirectory("empty").FullName, "--quiet"));
+        var exception = Assert.Throws<System.ArgumentException>(() => Payload.Load(Payload.Create(), "--bitness", "sparc", "--quiet"));
+        Assert.Contains("'bitness' argument could not be parsed: sparc", exception.Message);
+    }
+
+    [Fact]
     public void SemanticVersionParsesReleasesAndPreReleases()
     {
         Assert.True(SemanticVersion.TryParse("9.25.1", out var release));

@@ -37,6 +37,7 @@ public class InstallationContext
         {
             _log.Log(LogEventLevel.Error, "Main", this, ex.Message);
             _log.Log(LogEventLevel.Debug, "Main", this, ex.ToString());
+            throw;
         }
     }
 
@@ -139,7 +140,7 @@ public class InstallationContext
 
             try
             {
-                InstallConfiguration.InstallationOption = new Architecture(argument.Value).Bitness;
+                InstallConfiguration.InstallationOption = Enum.Parse<InstallationOption>(argument.Value, ignoreCase: true);
             }
             catch
             {
