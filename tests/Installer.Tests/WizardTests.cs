@@ -100,6 +100,10 @@ public class WizardTests
         Assert.Equal("1.2.0", preOptions.ExistingInstallationVersion);
         Assert.Equal($"({destination})", preOptions.ExistingInstallerLocation);
         Assert.True(preOptions.IsUpgrade);
+
+        var clean = Services(payload, "--clean");
+        Assert.True(clean.GetRequiredService<PreOptionsViewModel>().CleanInstall);
+        Assert.True(clean.GetRequiredService<Models.InstallationContext>().InstallConfiguration.Clean);
     }
 
     [AvaloniaFact]

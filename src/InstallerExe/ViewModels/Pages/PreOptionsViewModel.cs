@@ -85,7 +85,7 @@ public class PreOptionsViewModel : PageViewModelBase
 
         if (!BitnessDifference)
         { // disables further options if theres a bitness mismatch
-            
+            _cleanInstall = context.InstallConfiguration.Clean;
             this.WhenAnyValue(x => x.CleanInstall)
                 .Subscribe(isChecked =>
                 {
@@ -117,7 +117,7 @@ public class PreOptionsViewModel : PageViewModelBase
             "Are you sure you want to completely remove the existing installation folder, including packages and settings?",
             MsBox.Avalonia.Enums.ButtonEnum.YesNo);
         
-        if (result == MsBox.Avalonia.Enums.ButtonResult.No)
+        if (result != MsBox.Avalonia.Enums.ButtonResult.Yes)
         {
             CleanInstall = false;
             IsUpgrade = true;
