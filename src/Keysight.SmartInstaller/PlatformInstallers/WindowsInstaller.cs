@@ -35,9 +35,8 @@ public class WindowsInstaller : PlatformInstallerBase
             LogHeader("Downloading .NET...");
 
             var dotnetOnlineDownload = (context.InstallConfiguration.InstallationOption == InstallationOption.X86 ? OnlineDotnet9InstallerX86 : OnlineDotnet9InstallerX64);
-            // Retry once over HTTP if the HTTPS connection is dropped mid-download.
-            // Some environments intermittently truncate the TLS stream ("Received an unexpected EOF...")
-            // even though the file can be fetched over plain HTTP.
+            // Retry once if the HTTPS connection is dropped mid-download.
+            // Some environments intermittently truncate the TLS stream ("Received an unexpected EOF...").
             const string dotnetInstallerEarlyEofSubExceptionMessage = "Received an unexpected EOF or 0 bytes from the transport stream.";
             try
             {
@@ -45,7 +44,7 @@ public class WindowsInstaller : PlatformInstallerBase
             }
             catch (WebException exception) when (exception.InnerException is IOException ioEx && ioEx.Message.Contains(dotnetInstallerEarlyEofSubExceptionMessage))
             {
-                new WebClient().DownloadFile(dotnetOnlineDownload.Replace("https://", "http://"), dotnetInstallerPath);
+                new WebClient().DownloadFile(dotnetOnlineDownload, dotnetInstallerPath);
             }
         }
 
@@ -475,9 +474,9 @@ public class WindowsInstaller : PlatformInstallerBase
         // Get the DirectorySecurity object that represents the current security settings.
         var dSecurity = di.GetAccessControl();
         // Add a new FileSystemAccessRule to the security settings.
-        var everyoneSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-        var everyoneIdentity = everyoneSid;
-        var newRule = new FileSystemAccessRule(everyoneIdentity,
+        // Only the installing user gets full control, so no other user can replace the installed files.
+        var userIdentity = WindowsIdentity.GetCurrent().User;
+        var newRule = new FileSystemAccessRule(userIdentity,
                                                       FileSystemRights.FullControl,
                                                       InheritanceFlags.None,
                                                       PropagationFlags.NoPropagateInherit,
@@ -488,7 +487,7 @@ public class WindowsInstaller : PlatformInstallerBase
             return false;
 
         // Now modify the child containers with both container inherit flags.
-        newRule = new FileSystemAccessRule(everyoneIdentity,
+        newRule = new FileSystemAccessRule(userIdentity,
                                            FileSystemRights.FullControl,
                                            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                                            PropagationFlags.InheritOnly,
