@@ -35,6 +35,7 @@ public class CommandLineTests
         Assert.Throws<FileNotFoundException>(() => Payload.Load(Directory.CreateTempSubdirectory("empty").FullName, "--quiet"));
         var exception = Assert.Throws<System.ArgumentException>(() => Payload.Load(Payload.Create(), "--bitness", "sparc", "--quiet"));
         Assert.Contains("'bitness' argument could not be parsed: sparc", exception.Message);
+        Assert.Throws<System.ArgumentException>(() => Payload.Load(Payload.Create(), "--bitness", "64", "--quiet"));
     }
 
     [Fact]

@@ -140,7 +140,9 @@ public class InstallationContext
 
             try
             {
-                InstallConfiguration.InstallationOption = Enum.Parse<InstallationOption>(argument.Value, ignoreCase: true);
+                // Only a bitness by its name, not a number or None.
+                InstallConfiguration.InstallationOption = Enum.GetValues<InstallationOption>().First(option =>
+                    option != InstallationOption.None && option.ToString().Equals(argument.Value, StringComparison.OrdinalIgnoreCase));
             }
             catch
             {
