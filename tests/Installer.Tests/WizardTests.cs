@@ -98,7 +98,7 @@ public class WizardTests
 
         Assert.Equal(window.Pages.IndexOf(services.GetRequiredService<OptionsViewModel>()) - 1, window.Pages.IndexOf(preOptions));
         Assert.Equal("1.2.0", preOptions.ExistingInstallationVersion);
-        Assert.Equal($"({destination})", preOptions.ExistingInstallerLocation);
+        Assert.Equal($"({destination})", preOptions.ExistingInstallationLocation);
         Assert.True(preOptions.IsUpgrade);
 
         var clean = Services(payload, "--clean");

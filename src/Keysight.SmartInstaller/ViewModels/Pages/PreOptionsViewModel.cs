@@ -20,16 +20,16 @@ public class PreOptionsViewModel : PageViewModelBase
 
     private string _existingInstallationVersion = "Placeholder version 9.25.1";
 
-    private string _existingInstallerLocation;
+    private string _existingInstallationLocation;
     public string ExistingInstallationVersion
     {
         get => _existingInstallationVersion;
         set => this.RaiseAndSetIfChanged(ref _existingInstallationVersion, value);
     }
-    public string ExistingInstallerLocation
+    public string ExistingInstallationLocation
     {
-        get { return "(" + _existingInstallerLocation + ")"; }
-        set => this.RaiseAndSetIfChanged(ref _existingInstallerLocation, value);
+        get { return "(" + _existingInstallationLocation + ")"; }
+        set => this.RaiseAndSetIfChanged(ref _existingInstallationLocation, value);
     }
     private bool _cleanInstall;
     
@@ -60,7 +60,7 @@ public class PreOptionsViewModel : PageViewModelBase
         set => this.RaiseAndSetIfChanged(ref _bitnessDifference, value);
     }
     
-    private InstallationOption ExistingInstallBitness;
+    private InstallationOption _existingInstallBitness;
     
     public PreOptionsViewModel(InstallationContext context)
     {
@@ -70,10 +70,10 @@ public class PreOptionsViewModel : PageViewModelBase
         if (existingInstallation != null)
         {
             ExistingInstallationVersion = existingInstallation.Version;
-            ExistingInstallerLocation = existingInstallation.Location;
-            ExistingInstallBitness = existingInstallation.Bitness;
+            ExistingInstallationLocation = existingInstallation.Location;
+            _existingInstallBitness = existingInstallation.Bitness;
 
-            if (ExistingInstallBitness == context.InstallConfiguration.InstallationOption)
+            if (_existingInstallBitness == context.InstallConfiguration.InstallationOption)
             {
                 Destination = existingInstallation.Location;
             }
@@ -96,7 +96,7 @@ public class PreOptionsViewModel : PageViewModelBase
                     }
                     else
                     {
-                        context.InstallConfiguration.InstallationOption = ExistingInstallBitness;
+                        context.InstallConfiguration.InstallationOption = _existingInstallBitness;
                     }
                 });
             
