@@ -7,7 +7,7 @@ public class Architecture : ReactiveObject
 {
     private string _name;
     private bool _isChecked;
-    private bool isEnabled;
+    private bool _isEnabled;
 
     public string Name
     {
@@ -23,8 +23,8 @@ public class Architecture : ReactiveObject
 
     public bool IsEnabled
     {
-        get => isEnabled;
-        set => this.RaiseAndSetIfChanged(ref isEnabled, value);
+        get => _isEnabled;
+        set => this.RaiseAndSetIfChanged(ref _isEnabled, value);
     }
 
     public InstallationOption Bitness { get; }

@@ -33,7 +33,7 @@ public class InstallConfiguration
     public bool IsUninstall { get; set; }
 
     /// <summary>
-    /// Do the installation without human interation
+    /// Do the installation without human interaction
     /// </summary>
     public bool Quiet { get; set; }
 

@@ -32,8 +32,8 @@ public class Option
 
     public bool IsDefault
     {
-        get => isdefault;
-        set => isdefault = value;
+        get => isDefault;
+        set => isDefault = value;
     }
 
     public bool IsEnabled
@@ -46,7 +46,7 @@ public class Option
         IsDefault = Evaluate(Default);
     }
 
-    bool isdefault;
+    bool isDefault;
 
     private Dictionary<string, bool?> context = new()
     {
@@ -54,7 +54,7 @@ public class Option
     };
 
     /// <summary>
-    /// An option takeing care of installation details. E.g. features or installation bitness.
+    /// An option taking care of installation details. E.g. features or installation bitness.
     /// </summary>
     public Option()
     {
@@ -71,9 +71,9 @@ public class Option
             return result;
         else if (context is not null)
         {
-            if (context.TryGetValue(expression, out var booloption))
+            if (context.TryGetValue(expression, out var value))
             {
-                return booloption == true;
+                return value == true;
             }
         }
         throw new System.InvalidOperationException($"Unknown expression: '{expression}'");

@@ -38,12 +38,12 @@ public class LicenseViewModel : PageViewModelBase
         protected set => this.RaiseAndSetIfChanged(ref _canNavigateNext, value);
     }
 
-    private string pdfPath;
+    private string _pdfPath;
 
     public string PdfPath
     {
-        get => pdfPath;
-        set => this.RaiseAndSetIfChanged(ref pdfPath, value);
+        get => _pdfPath;
+        set => this.RaiseAndSetIfChanged(ref _pdfPath, value);
     }
 
     public override bool CanNavigatePrevious => true;
