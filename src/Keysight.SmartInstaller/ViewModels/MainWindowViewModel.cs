@@ -34,12 +34,12 @@ namespace Keysight.SmartInstaller.ViewModels
         private string _nextButtonTitle;
         private bool _isUnpacked = true;
         private bool _isFinished;
-        private bool glyphIsVisible = true;
+        private bool _glyphIsVisible = true;
         private bool _isDarkTheme;
         private bool _installSucceeded;
         private string _applicationName;
-        private WindowIcon appIcon;
-        public Bitmap sideImage;
+        private WindowIcon _appIcon;
+        private Bitmap _sideImage;
         private static IPlatformSettings _platformSettings;
         private bool HasPreOptions { get; }
 
@@ -54,8 +54,8 @@ namespace Keysight.SmartInstaller.ViewModels
         }
         public bool GlyphIsVisible
         {
-            get { return glyphIsVisible; }
-            private set { this.RaiseAndSetIfChanged(ref glyphIsVisible, value); }
+            get { return _glyphIsVisible; }
+            private set { this.RaiseAndSetIfChanged(ref _glyphIsVisible, value); }
         }
         
         /// <summary>
@@ -122,13 +122,13 @@ namespace Keysight.SmartInstaller.ViewModels
         }
         public WindowIcon AppIcon
         {
-            get => appIcon;
-            set => this.RaiseAndSetIfChanged(ref appIcon, value);
+            get => _appIcon;
+            set => this.RaiseAndSetIfChanged(ref _appIcon, value);
         }
         public Bitmap SideImage
         {
-            get => sideImage;
-            set => this.RaiseAndSetIfChanged(ref sideImage, value);
+            get => _sideImage;
+            set => this.RaiseAndSetIfChanged(ref _sideImage, value);
         }
         public ViewModelActivator Activator { get; }
 
@@ -138,7 +138,7 @@ namespace Keysight.SmartInstaller.ViewModels
             _context = context;
             _resourceExtractor = resourceExtractor;
             _platformSettings = Application.Current.PlatformSettings;
-            _platformSettings.ColorValuesChanged += _platformSettingsOnColorValuesChanged;
+            _platformSettings.ColorValuesChanged += PlatformSettingsOnColorValuesChanged;
             IsDarkTheme = (Application.Current?.PlatformSettings?.GetColorValues().ThemeVariant ?? default) == PlatformThemeVariant.Dark;
             _installer = installer;
             
@@ -222,7 +222,7 @@ namespace Keysight.SmartInstaller.ViewModels
             {
                 (Application.Current.ApplicationLifetime as ClassicDesktopStyleApplicationLifetime).MainWindow.Closing += (s, e) =>
                 {
-                    Exit((CancelEventArgs)e);
+                    Exit(e);
                 };
 
                 Disposable
@@ -232,7 +232,7 @@ namespace Keysight.SmartInstaller.ViewModels
                     .DisposeWith(disposables);
             });
         }
-        private void _platformSettingsOnColorValuesChanged(object sender, PlatformColorValues e)
+        private void PlatformSettingsOnColorValuesChanged(object sender, PlatformColorValues e)
         {
             IsDarkTheme = e.ThemeVariant == PlatformThemeVariant.Dark;
             SideImage = DefaultSideImage(IsDarkTheme);
@@ -294,8 +294,7 @@ namespace Keysight.SmartInstaller.ViewModels
                 var optionsPage = Pages.FirstOrDefault(x => x.GetType() == typeof(OptionsViewModel));
                 if (optionsPage is not null)
                 {
-                    var optionsPageIndex = Pages.IndexOf(optionsPage);
-                    Pages[optionsPageIndex].On = true;
+                    optionsPage.On = true;
                 }
             }
             this.RaisePropertyChanged(nameof(NextButtonTitle));

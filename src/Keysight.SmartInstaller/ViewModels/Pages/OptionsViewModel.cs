@@ -40,7 +40,7 @@ public class OptionsViewModel : PageViewModelBase
         get { return Architectures?.FirstOrDefault(a => a.IsChecked); }
     }
 
-    public bool MultipleArchitectures { get { return (Architectures.Count > 1) ? true : false; } }
+    public bool MultipleArchitectures { get { return Architectures.Count > 1; } }
     public string ConfigName
     {
         get { return _configName; }
