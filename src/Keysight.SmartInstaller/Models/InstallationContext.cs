@@ -80,8 +80,8 @@ public class InstallationContext
             } else
             {
                 // With only one OpenTAP, we want to enforce one bitness.
-                Architecture osArch = new Architecture(Installer.OpenTap[0].Architecture);
-                InstallConfiguration.InstallationOption = osArch.Bitness;
+                Architecture openTapArch = new Architecture(Installer.OpenTap[0].Architecture);
+                InstallConfiguration.InstallationOption = openTapArch.Bitness;
 
                 if (existingInstallation.Bitness != InstallConfiguration.InstallationOption)
                 {
@@ -129,8 +129,7 @@ public class InstallationContext
 
         if (Arguments.Contains("dest"))
         {
-            var destArg = Arguments.GetOrDefault("dest");
-            InstallConfiguration.Destination = destArg.Value;
+            InstallConfiguration.Destination = Arguments.GetOrDefault("dest").Value;
         }
         
         // Parse platform specific options
@@ -192,13 +191,13 @@ public class InstallationContext
 
         foreach (Match match in matches)
         {
-            var compatibleMatch = match.Groups[0];
-            var programDataMatch = match.Groups[1];
+            var placeholder = match.Groups[0];
+            var folderName = match.Groups[1];
 
-            if (compatibleMatch.Success && programDataMatch.Success &&
-                Enum.TryParse(programDataMatch.Value, out Environment.SpecialFolder specialFolder))
+            if (placeholder.Success && folderName.Success &&
+                Enum.TryParse(folderName.Value, out Environment.SpecialFolder specialFolder))
             {
-                str = str.Replace(compatibleMatch.Value, Environment.GetFolderPath(specialFolder));
+                str = str.Replace(placeholder.Value, Environment.GetFolderPath(specialFolder));
             }
         }
 

@@ -20,16 +20,11 @@ public class Package
 
     public static Package? FromXml(string path)
     {
-        string fileToRead = path;
-        if (File.Exists(fileToRead))
+        if (File.Exists(path))
         {
             var serializer = new XmlSerializer(typeof(Package));
-            using var fileStream = File.OpenRead(fileToRead);
-            var result = (serializer.Deserialize(fileStream) as Package);
-            if (result is not null)
-            {
-                return result;
-            }
+            using var fileStream = File.OpenRead(path);
+            return serializer.Deserialize(fileStream) as Package;
         }
         return null;
     }
