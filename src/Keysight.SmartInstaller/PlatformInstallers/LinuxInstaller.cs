@@ -45,7 +45,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
             if (!Directory.Exists(context.InstallConfiguration.Destination))
             {
                 LogHeader($"Creating destination directory: '{context.InstallConfiguration.Destination}'");
-                Directory.CreateDirectory(context.InstallConfiguration.Destination, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
+                Directory.CreateDirectory(context.InstallConfiguration.Destination, Perm755);
             }
 
             string dotnetPath;
@@ -144,7 +144,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
         private bool FindDotnet(InstallationContext context, out string path)
         {
             char[] seps = [':'];
-            string[] searchPath;
+            string[] pathDirectories;
             List<string> searchpaths = [
                 Path.Combine("/","bin"),
                 Path.Combine("/","sbin"),
@@ -156,8 +156,8 @@ namespace Keysight.SmartInstaller.PlatformInstallers
                 Path.Combine("/","usr","local","share","dotnet","x64"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet")
             ];
-            searchPath = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(seps, StringSplitOptions.RemoveEmptyEntries);
-            searchpaths.AddRange(searchPath);
+            pathDirectories = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(seps, StringSplitOptions.RemoveEmptyEntries);
+            searchpaths.AddRange(pathDirectories);
 
             foreach (string dir in searchpaths)
             {
@@ -281,15 +281,15 @@ namespace Keysight.SmartInstaller.PlatformInstallers
                 string iconPath = "";
                 if (!string.IsNullOrWhiteSpace(shortcut.Icon))
                 {
-                    string source = Path.Combine(context.InstallConfiguration.Destination, Path.Combine("Icons", shortcut.Icon));
-                    string path = Path.Combine(Directory.GetCurrentDirectory(), "Files", "Icons", shortcut.Icon);
-                    string? sourceDir = Path.GetDirectoryName(source);
-                    if (!Directory.Exists(sourceDir))
+                    string target = Path.Combine(context.InstallConfiguration.Destination, Path.Combine("Icons", shortcut.Icon));
+                    string source = Path.Combine(Directory.GetCurrentDirectory(), "Files", "Icons", shortcut.Icon);
+                    string? targetDir = Path.GetDirectoryName(target);
+                    if (!Directory.Exists(targetDir))
                     {
-                        Directory.CreateDirectory(sourceDir!);
+                        Directory.CreateDirectory(targetDir!);
                     }
-                    File.Copy(path, source, true);
-                    iconPath = source;
+                    File.Copy(source, target, true);
+                    iconPath = target;
                 }
 
                 string exepath = Path.Combine(context.InstallConfiguration.Destination, shortcut.Executable);
@@ -446,7 +446,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
                         }
                         else
                         {
-                            Directory.Delete(existingInstallationPath!, true);
+                            Directory.Delete(existingInstallationPath, true);
                         }
                     }
                 }
