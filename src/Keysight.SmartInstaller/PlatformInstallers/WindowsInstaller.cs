@@ -27,14 +27,14 @@ public class WindowsInstaller : PlatformInstallerBase
 
     public override void InstallDotNet(InstallationContext context)
     {
-        var dotnetInstaller = (context.InstallConfiguration.InstallationOption == InstallationOption.X86 ? "dotnet9-win-x86.exe" : "dotnet9-win-x64.exe");
+        var dotnetInstaller = context.InstallConfiguration.InstallationOption == InstallationOption.X86 ? "dotnet9-win-x86.exe" : "dotnet9-win-x64.exe";
         string dotnetInstallerPath = Path.Combine(Directory.GetCurrentDirectory(), "Files", dotnetInstaller);
 
         if (!File.Exists(dotnetInstallerPath))
         {
             LogHeader("Downloading .NET...");
 
-            var dotnetOnlineDownload = (context.InstallConfiguration.InstallationOption == InstallationOption.X86 ? OnlineDotnet9InstallerX86 : OnlineDotnet9InstallerX64);
+            var dotnetOnlineDownload = context.InstallConfiguration.InstallationOption == InstallationOption.X86 ? OnlineDotnet9InstallerX86 : OnlineDotnet9InstallerX64;
             // Retry once if the HTTPS connection is dropped mid-download.
             // Some environments intermittently truncate the TLS stream ("Received an unexpected EOF...").
             const string dotnetInstallerEarlyEofSubExceptionMessage = "Received an unexpected EOF or 0 bytes from the transport stream.";
@@ -72,7 +72,7 @@ public class WindowsInstaller : PlatformInstallerBase
             iconStream.CopyTo(fileIconStream);
         }
 
-        var registryKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(GetUninstallKey(context));
+        var registryKey = Registry.LocalMachine.CreateSubKey(GetUninstallKey(context));
         if (registryKey is null)
         {
             throw new Exception("Failed to register application in Add/Remove Programs.");
@@ -302,7 +302,7 @@ public class WindowsInstaller : PlatformInstallerBase
         return new ExistingInstallation
         {
             Version = displayVersion,
-            Location = installLocation.ToString(),
+            Location = installLocation,
             Bitness = Enum.TryParse<InstallationOption>(bitness, true, out var parsedBitness) ? parsedBitness : InstallationOption.None,
             Architecture = context.InstallConfiguration.InstallationOption.ToString(),
             UninstallString = uninstallString
@@ -325,13 +325,13 @@ public class WindowsInstaller : PlatformInstallerBase
             return false;
         }
 
-        ProcessHelpers.Exec(dotnetPath, $"--list-runtimes", str =>
+        ProcessHelpers.Exec(dotnetPath, "--list-runtimes", str =>
         {
             if (str.Contains("9."))
                 installed = true;
         }, handleInput: null, runAsAdministration: true);
 
-        ProcessHelpers.Exec(dotnetPath, $"--list-sdks", str =>
+        ProcessHelpers.Exec(dotnetPath, "--list-sdks", str =>
         {
             if (str.Contains("9."))
                 installed = true;
@@ -508,7 +508,7 @@ public class WindowsInstaller : PlatformInstallerBase
         var escapedDir = dir.Replace("'", "''");
         var processInfo = new System.Diagnostics.ProcessStartInfo
         {
-            FileName = $"powershell",
+            FileName = "powershell",
             Arguments = $"-NoProfile -Command \"$acl = Get-Acl '{escapedDir}'; Set-Acl '{escapedDir}' $acl\"",
             UseShellExecute = true,
             WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
