@@ -1,5 +1,6 @@
 using Keysight.SmartInstaller.Helpers;
 using Keysight.SmartInstaller.Models;
+using MsBox.Avalonia.Enums;
 using ReactiveUI;
 using System;
 using System.Threading.Tasks;
@@ -112,12 +113,12 @@ public class PreOptionsViewModel : PageViewModelBase
 
     public async Task ConfirmCleanInstall(InstallationContext context)
     {
-        MsBox.Avalonia.Enums.ButtonResult result = await DialogHelper.CreateDialog(
+        ButtonResult result = await DialogHelper.CreateDialog(
             "Completely Remove Existing Installation?", 
             "Are you sure you want to completely remove the existing installation folder, including packages and settings?",
-            MsBox.Avalonia.Enums.ButtonEnum.YesNo);
+            ButtonEnum.YesNo);
         
-        if (result != MsBox.Avalonia.Enums.ButtonResult.Yes)
+        if (result != ButtonResult.Yes)
         {
             CleanInstall = false;
             IsUpgrade = true;
