@@ -78,17 +78,17 @@ public class WindowsInstaller : PlatformInstallerBase
             throw new Exception("Failed to register application in Add/Remove Programs.");
         }
 
-        var installDirectory = GetUninstallDirectory(context);
-        var installExePath = Path.Combine(installDirectory, "uninstall.exe");
-        var installIconPath = Path.Combine(Path.GetDirectoryName(installExePath), "SetupIcon.ico");
+        var uninstallDirectory = GetUninstallDirectory(context);
+        var uninstallExePath = Path.Combine(uninstallDirectory, "uninstall.exe");
+        var uninstallIconPath = Path.Combine(Path.GetDirectoryName(uninstallExePath), "SetupIcon.ico");
 
         registryKey.SetValue("DisplayName", context.Installer.Name);
-        registryKey.SetValue("UninstallString", $"\"{installExePath}\" --uninstall");
-        registryKey.SetValue("QuietUninstallString", $"\"{installExePath}\" --uninstall");
-        registryKey.SetValue("InstallLocation", context.InstallConfiguration.Destination.Replace("/", "\\") ?? "");
-        registryKey.SetValue("Inno Setup CodeFile: InstallDir", context.InstallConfiguration.Destination.Replace("/", "\\") ?? "");
+        registryKey.SetValue("UninstallString", $"\"{uninstallExePath}\" --uninstall");
+        registryKey.SetValue("QuietUninstallString", $"\"{uninstallExePath}\" --uninstall");
+        registryKey.SetValue("InstallLocation", context.InstallConfiguration.Destination.Replace("/", "\\"));
+        registryKey.SetValue("Inno Setup CodeFile: InstallDir", context.InstallConfiguration.Destination.Replace("/", "\\"));
         registryKey.SetValue("InstallDate", DateTime.Today.ToString("yyyyMMdd"));
-        registryKey.SetValue("DisplayIcon", installIconPath);
+        registryKey.SetValue("DisplayIcon", uninstallIconPath);
         registryKey.SetValue("Publisher", context.Installer.Publisher);
         registryKey.SetValue("HelpLink", context.Installer.URL);
         registryKey.SetValue("NoModify", 1);
@@ -97,13 +97,13 @@ public class WindowsInstaller : PlatformInstallerBase
 
         try
         {
-            var pluginXml = Models.Package.FromXml(Path.Combine(context.InstallConfiguration.Destination, "Packages/OpenTAP/package.xml"));
+            var openTapPackage = Package.FromXml(Path.Combine(context.InstallConfiguration.Destination, "Packages/OpenTAP/package.xml"));
             if (SemanticVersion.TryParse(context.Installer.Version, out var installerVersion)
-                || (pluginXml is not null && SemanticVersion.TryParse(pluginXml.Version, out installerVersion)))
+                || (openTapPackage is not null && SemanticVersion.TryParse(openTapPackage.Version, out installerVersion)))
             {
                 registryKey.SetValue("DisplayVersion", installerVersion.ToString());
-                registryKey.SetValue("VersionMajor", installerVersion!.Major);
-                registryKey.SetValue("VersionMinor", installerVersion!.Minor);
+                registryKey.SetValue("VersionMajor", installerVersion.Major);
+                registryKey.SetValue("VersionMinor", installerVersion.Minor);
             }
         }
         catch
@@ -127,24 +127,24 @@ public class WindowsInstaller : PlatformInstallerBase
             // No worries if we can't get the size.
         }
 
-        if (!Directory.Exists(installDirectory))
+        if (!Directory.Exists(uninstallDirectory))
         {
-            Directory.CreateDirectory(installDirectory);
+            Directory.CreateDirectory(uninstallDirectory);
         }
 
-        if (File.Exists(installExePath))
+        if (File.Exists(uninstallExePath))
         {
             // Remove the original by force. 
             try
             {
-                File.Delete(installExePath);
+                File.Delete(uninstallExePath);
             }
             catch (UnauthorizedAccessException ex)
             {
                 string tempUninstallerSnapshot = Path.Combine(Path.GetTempPath(), $"uninstall_{Guid.NewGuid()}.exe");
                 try
                 {
-                    File.Move(installExePath, tempUninstallerSnapshot);
+                    File.Move(uninstallExePath, tempUninstallerSnapshot);
                     MoveFileEx(tempUninstallerSnapshot, null, MOVEFILE_DELAY_UNTIL_REBOOT);
                 }
                 catch (Exception moveEx)
@@ -152,21 +152,21 @@ public class WindowsInstaller : PlatformInstallerBase
                     LogWarning("Failed to move locked file to temp directory: Attempting to mark original file for deletion.");
                     LogInfo(moveEx.Message);
                     // Fallback: mark for deletion after reboot
-                    if (!MoveFileEx(installExePath, null, MOVEFILE_DELAY_UNTIL_REBOOT))
+                    if (!MoveFileEx(uninstallExePath, null, MOVEFILE_DELAY_UNTIL_REBOOT))
                     {
                         int error = Marshal.GetLastWin32Error();
-                        LogError($"Failed to mark original file for deletion on reboot: {installExePath}. Win32 error code: {error}");
+                        LogError($"Failed to mark original file for deletion on reboot: {uninstallExePath}. Win32 error code: {error}");
                     }
                     else
                     {
-                        LogInfo($"Marked locked file for deletion on reboot: {installExePath}");
+                        LogInfo($"Marked locked file for deletion on reboot: {uninstallExePath}");
                     }
                 }
             }
         }
         
-        FileSystem.CopyWithRetry(Environment.ProcessPath, installExePath, true, 5, 100, null);
-        FileSystem.CopyWithRetry(tempIconFile, installIconPath, true, 5, 100, null);
+        FileSystem.CopyWithRetry(Environment.ProcessPath, uninstallExePath, true, 5, 100, null);
+        FileSystem.CopyWithRetry(tempIconFile, uninstallIconPath, true, 5, 100, null);
     }
 
     private static string GetUninstallDirectory(InstallationContext context)
@@ -342,10 +342,10 @@ public class WindowsInstaller : PlatformInstallerBase
 
     public override void Uninstall(InstallationContext context)
     {
-        var existingInstallation = context.InstallConfiguration.ExistingInstallation?.Location;
+        var existingInstallationPath = context.InstallConfiguration.ExistingInstallation?.Location;
         var exitCode = 0;
 
-        if (existingInstallation is null)
+        if (existingInstallationPath is null)
         {
             UnregisterInstallation(context);
             return;
@@ -366,7 +366,7 @@ public class WindowsInstaller : PlatformInstallerBase
         {
             try
             {
-                DeletePathWithRetry(existingInstallation);
+                DeletePathWithRetry(existingInstallationPath);
             }
             catch (Exception ex)
             {
@@ -414,14 +414,14 @@ public class WindowsInstaller : PlatformInstallerBase
         return isInstalled;
     }
 
-    private void DeletePathWithRetry(String path)
+    private void DeletePathWithRetry(string path)
     {
         int maxRetries = 10;
         for (int i = 0; i < maxRetries; i++)
         {
             try
             {
-                if (!String.IsNullOrWhiteSpace(path) && Directory.Exists(path))
+                if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path))
                     Directory.Delete(path, true);
                 return;
             }
@@ -481,7 +481,7 @@ public class WindowsInstaller : PlatformInstallerBase
                                                       InheritanceFlags.None,
                                                       PropagationFlags.NoPropagateInherit,
                                                       AccessControlType.Allow);
-        // First modify the root container with no container inheirt flags.
+        // First modify the root container with no container inherit flags.
         dSecurity.ModifyAccessRule(AccessControlModification.Set, newRule, out var changed);
         if (!changed)
             return false;
