@@ -49,7 +49,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
             }
 
             string dotnetPath;
-            if (!FindDotnet(context, out dotnetPath!))
+            if (!FindDotnet(context, out dotnetPath))
                 dotnetPath = "dotnet";
 
             base.Install(context);
@@ -62,12 +62,12 @@ namespace Keysight.SmartInstaller.PlatformInstallers
 
         public override ExistingInstallation? GetExistingInstallation(InstallationContext? context)
         {
-            string regfile = GetInstallRegistrationFile(context);
+            string regFile = GetInstallRegistrationFile(context);
 
-            if (!File.Exists(regfile))
+            if (!File.Exists(regFile))
                 return null;
 
-            return JsonSerializer.Deserialize<ExistingInstallation>(File.ReadAllText(regfile));
+            return JsonSerializer.Deserialize<ExistingInstallation>(File.ReadAllText(regFile));
         }
 
         const UnixFileMode Perm644 = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead;
@@ -217,7 +217,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
 
             var regFile = GetInstallRegistrationFile(context);
             var parentDir = Path.GetDirectoryName(regFile);
-            if (!Directory.Exists(regFile) && parentDir != null)
+            if (parentDir != null && !Directory.Exists(parentDir))
                 Directory.CreateDirectory(parentDir, Perm755);
 
             File.WriteAllText(regFile, serialized);
@@ -227,9 +227,9 @@ namespace Keysight.SmartInstaller.PlatformInstallers
 
         public override void UnregisterInstallation(InstallationContext context)
         {
-            var regfile = GetInstallRegistrationFile(context);
-            if (File.Exists(regfile))
-                File.Delete(regfile);
+            var regFile = GetInstallRegistrationFile(context);
+            if (File.Exists(regFile))
+                File.Delete(regFile);
 
             // Clean up the folder if it is empty.
             var basedir = Path.Join(GetDefaultInstallationPath(context), "Keysight" );
@@ -576,7 +576,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
             using var fileStream = File.Open(rcFile, FileMode.OpenOrCreate);
             using var reader = new StreamReader(fileStream);
             using var writer = new StreamWriter(fileStream);
-            var hasWrittenPatcher = false;
+            var hasLoggedPatching = false;
             
             foreach (var (name, value) in envs)
             {
@@ -608,9 +608,9 @@ namespace Keysight.SmartInstaller.PlatformInstallers
 
                 if (!found)
                 {
-                    if (!hasWrittenPatcher)
+                    if (!hasLoggedPatching)
                     {
-                        hasWrittenPatcher = true;
+                        hasLoggedPatching = true;
                         LogInfo($"Patching shell rc file: {rcFile}");
                     }
 
