@@ -218,18 +218,12 @@ namespace Keysight.SmartInstaller.ViewModels
                 };
             }
             LockInstallerSession();
-            this.WhenActivated(disposables =>
+            this.WhenActivated((CompositeDisposable _) =>
             {
                 (Application.Current.ApplicationLifetime as ClassicDesktopStyleApplicationLifetime).MainWindow.Closing += (s, e) =>
                 {
                     Exit(e);
                 };
-
-                Disposable
-                    .Create(() =>
-                    {
-                    })
-                    .DisposeWith(disposables);
             });
         }
         private void PlatformSettingsOnColorValuesChanged(object sender, PlatformColorValues e)
@@ -269,7 +263,7 @@ namespace Keysight.SmartInstaller.ViewModels
                 
                 var cancel = _context.InstallConfiguration.Quiet || (await DialogHelper.CreateDialog("Installer is already running",
                             $"{_context.Installer.Name} has detected that an installer is already running.\n\nPlease "
-                            + $"close the installer now, then click OK to continue, or Cancel to exit.", ButtonEnum.OkCancel)
+                            + "close the installer now, then click OK to continue, or Cancel to exit.", ButtonEnum.OkCancel)
                         == ButtonResult.Cancel);
                 
                 if (cancel) 

@@ -51,7 +51,7 @@ public class DestinationViewModel : PageViewModelBase
 
         InstallationName = context.Installer.Name;
 
-        this.WhenActivated(disposables => 
+        this.WhenActivated((CompositeDisposable _) =>
         {
             IsCleanInstallation = context.InstallConfiguration.Clean;
             var installLocation = context.InstallConfiguration.ExistingInstallation?.Location;
@@ -61,8 +61,6 @@ public class DestinationViewModel : PageViewModelBase
             }
 
             InstallationPath = context.InstallConfiguration.Destination;
-
-            Disposable.Create(() => { }).DisposeWith(disposables);
         });
 
         this.WhenAnyValue(x => x.InstallationPath)
@@ -91,7 +89,7 @@ public class DestinationViewModel : PageViewModelBase
             throw new Exception("Can't find application top level window");
         
         // Retrieve the storage provider
-        var fileService = topLevel.StorageProvider;
+        var storageProvider = topLevel.StorageProvider;
         
         // Configure options for the folder picker
         var folderOptions = new FolderPickerOpenOptions
@@ -101,10 +99,10 @@ public class DestinationViewModel : PageViewModelBase
         };
         
         // Start the folder picker at the current installation path
-        folderOptions.SuggestedStartLocation = await topLevel.StorageProvider.TryGetFolderFromPathAsync(InstallationPath);
+        folderOptions.SuggestedStartLocation = await storageProvider.TryGetFolderFromPathAsync(InstallationPath);
 
         // Show the folder picker and await the user's selection
-        var selectedFolders = await fileService.OpenFolderPickerAsync(folderOptions);
+        var selectedFolders = await storageProvider.OpenFolderPickerAsync(folderOptions);
         
         // If at least one folder is selected, update the installation path
         if (selectedFolders.Count > 0)

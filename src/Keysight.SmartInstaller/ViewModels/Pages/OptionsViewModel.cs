@@ -51,8 +51,8 @@ public class OptionsViewModel : PageViewModelBase
     {
         get => _architectures;
         set { this.RaiseAndSetIfChanged(ref _architectures, value); 
-            this.RaisePropertyChanged("MultipleArchitectures");
-            this.RaisePropertyChanged("SelectedArchitecture");}
+            this.RaisePropertyChanged(nameof(MultipleArchitectures));
+            this.RaisePropertyChanged(nameof(SelectedArchitecture));}
     }
 
     public bool KeepExisting
@@ -102,7 +102,7 @@ public class OptionsViewModel : PageViewModelBase
             {
                 arch.WhenAnyValue(a => a.IsChecked)
                     .Where(checkedVal => checkedVal)
-                    .Subscribe(a =>
+                    .Subscribe(_ =>
                     {
                         this.RaisePropertyChanged(nameof(SelectedArchitecture));
                     });
