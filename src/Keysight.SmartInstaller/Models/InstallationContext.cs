@@ -108,7 +108,7 @@ public class InstallationContext
             BitnessDifference = false;
         }
 
-        foreach (var option in Installer.Options.Where(option => option.IsDefault).ToList())
+        foreach (var option in Installer.Options.Where(option => option.IsDefault))
         {
             InstallConfiguration.Options.Add(option);
         }

@@ -165,8 +165,8 @@ public class WindowsInstaller : PlatformInstallerBase
             }
         }
         
-        FileSystem.CopyWithRetry(Environment.ProcessPath, uninstallExePath, true, 5, 100, null);
-        FileSystem.CopyWithRetry(tempIconFile, uninstallIconPath, true, 5, 100, null);
+        FileSystem.CopyWithRetry(Environment.ProcessPath, uninstallExePath);
+        FileSystem.CopyWithRetry(tempIconFile, uninstallIconPath);
     }
 
     private static string GetUninstallDirectory(InstallationContext context)
