@@ -4,16 +4,16 @@ namespace Keysight.SmartInstaller.Models.Manifest;
 
 public class PackageSpecifier
 {
-    [XmlAttribute()]
+    [XmlAttribute]
     public string Name { get; set; }
 
-    [XmlAttribute()]
+    [XmlAttribute]
     public string Version { get; set; }
 
-    [XmlAttribute()]
+    [XmlAttribute]
     public string OS { get; set; }
 
-    [XmlAttribute()]
+    [XmlAttribute]
     public string Architecture { get; set; }
 
     /// <summary>
@@ -26,7 +26,7 @@ public class PackageSpecifier
     {
         // Matches the internal implementation of TAP so we can use the pre-cached packages
         return Name + (Version != null ? "." + Version : "") +
-               (this.Architecture != "AnyCPU" ? "." + this.Architecture : "") +
+               (Architecture != "AnyCPU" ? "." + Architecture : "") +
                (!string.IsNullOrEmpty(OS) && OS != "Windows" ? "." + OS : "") +
                ".TapPackage";
     }
