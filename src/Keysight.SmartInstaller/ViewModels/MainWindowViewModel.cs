@@ -256,7 +256,7 @@ namespace Keysight.SmartInstaller.ViewModels
 
         private async void LockInstallerSession()
         {
-            while(!SmartInstallerLock.WaitOne(0))
+            while(!(_ownsLock = TryLock()))
             {
                 if (IsUninstall)
                     break;
@@ -318,7 +318,8 @@ namespace Keysight.SmartInstaller.ViewModels
             }
 
             ProcessHelpers.Abort();
-            SmartInstallerLock.ReleaseMutex();
+            if (_ownsLock)
+                SmartInstallerLock.ReleaseMutex();
             _resourceExtractor.Cleanup();
             Environment.Exit(0);
         }
@@ -330,5 +331,20 @@ namespace Keysight.SmartInstaller.ViewModels
         }
 
         private static readonly Mutex SmartInstallerLock = new Mutex(false, "OpenTAP SmartInstaller Lock");
+        // An uninstall goes on without the lock, so only a run that took it releases it.
+        private bool _ownsLock;
+
+        private static bool TryLock()
+        {
+            try
+            {
+                return SmartInstallerLock.WaitOne(0);
+            }
+            catch (AbandonedMutexException)
+            {
+                // An installer that ended without releasing the lock hands it to this one.
+                return true;
+            }
+        }
     }
 }
