@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using Keysight.SmartInstaller.Models;
 using Keysight.SmartInstaller.Models.Manifest;
@@ -34,6 +36,15 @@ public class InstallTests
         File.WriteAllText(Path.Combine(brokenPackage, "Files/CorePlugins.1.0.0.Linux.TapPackage"), "not a zip");
         var exception = Assert.Throws<InstallerException>(() => Payload.Run(brokenPackage, "--quiet", "--dest", Path.Combine(brokenPackage, "Installed")));
         Assert.Contains("CorePlugins", exception.Message);
+        // The program itself, run quietly, tells the failure by its exit code.
+        var quietRun = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "Installer.dll"), "--quiet", "--dest", Path.Combine(brokenPackage, "Installed")])
+            { WorkingDirectory = brokenPackage, RedirectStandardOutput = true };
+        using (var program = Process.Start(quietRun))
+        {
+            program.StandardOutput.ReadToEnd();
+            program.WaitForExit();
+            Assert.Equal(1, program.ExitCode);
+        }
 
         var failingAction = Payload.Create(config => config.Install[0].Actions.Add(new ActionElement { Executable = "sh", Arguments = "-c \"exit 4\"" }));
         exception = Assert.Throws<InstallerException>(() => Payload.Run(failingAction, "--quiet", "--dest", Path.Combine(failingAction, "Installed")));

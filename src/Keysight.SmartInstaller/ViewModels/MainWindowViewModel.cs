@@ -272,7 +272,7 @@ namespace Keysight.SmartInstaller.ViewModels
                         Console.WriteLine($"{_context.Installer.Name} has detected that an installer is already running.\n\nPlease close the installer now.");
 
                     IsFinished = true;
-                    Environment.Exit(0);
+                    Environment.Exit(_context.InstallConfiguration.Quiet ? 1 : 0);
                     break;
                 }
             }
@@ -321,7 +321,8 @@ namespace Keysight.SmartInstaller.ViewModels
             if (_ownsLock)
                 SmartInstallerLock.ReleaseMutex();
             _resourceExtractor.Cleanup();
-            Environment.Exit(0);
+            // A quiet run has only its exit code to tell that it failed.
+            Environment.Exit(_context.InstallConfiguration.Quiet && !_installSucceeded ? 1 : 0);
         }
 
         private async Task Exit(CancelEventArgs e)
