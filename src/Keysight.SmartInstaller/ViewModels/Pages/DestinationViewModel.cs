@@ -107,7 +107,7 @@ public class DestinationViewModel : PageViewModelBase
         // If at least one folder is selected, update the installation path
         if (selectedFolders.Count > 0)
         {
-            InstallationPath = selectedFolders.FirstOrDefault()?.Path.LocalPath.TrimEnd('\\', '/');
+            InstallationPath = Path.TrimEndingDirectorySeparator(selectedFolders.FirstOrDefault()?.TryGetLocalPath());
         }
 
         context.InstallConfiguration.Destination = InstallationPath;
