@@ -42,6 +42,18 @@ public class ExistingInstallationTests
     }
 
     [Fact]
+    public void UninstallWithCleanOfTheRegistrationFolderItselfFinishes()
+    {
+        var payload = Payload.Create();
+        var registrationFolder = Path.Combine(Payload.Home, ".local", "share", "Keysight");
+        Payload.Run(payload, "--quiet", "--dest", registrationFolder);
+
+        Payload.Run(payload, "--uninstall", "--quiet", "--clean");
+
+        Assert.False(Directory.Exists(registrationFolder));
+    }
+
+    [Fact]
     public void UninstallWithoutCleanKeepsTheFolderButNotThePackages()
     {
         var (payload, destination) = Installed();

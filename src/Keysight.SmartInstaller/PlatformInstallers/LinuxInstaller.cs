@@ -233,7 +233,7 @@ namespace Keysight.SmartInstaller.PlatformInstallers
 
             // Clean up the folder if it is empty.
             var basedir = Path.Join(GetDefaultInstallationPath(context), "Keysight" );
-            if (Directory.EnumerateFileSystemEntries(basedir).Any() is false)
+            if (Directory.Exists(basedir) && Directory.EnumerateFileSystemEntries(basedir).Any() is false)
                 Directory.Delete(basedir);
         }
 
