@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -51,13 +52,13 @@ public class WindowsInstaller : PlatformInstallerBase
         LogHeader("Installing .NET...");
 
         var exitCode = ProcessHelpers.Exec(dotnetInstallerPath, "/passive /norestart", LogInfo, handleInput: null, runAsAdministration: true);
-        if (exitCode != 0)
+        if (exitCode != 0 && exitCode != ERROR_SUCCESS_REBOOT_REQUIRED)
         {
             // > The install .exe returns one of the following exit codes from the installer engine to indicate whether the installation was successful:
             // > 0 Success
             // > > 0 Install failed
             // https://learn.microsoft.com/en-us/troubleshoot/developer/dotnet/framework/general/fix-error-installing-net-according-error-code
-            // so any non-zero should be an error
+            // so any other non-zero should be an error; 3010 is a success that waits for a restart, which /norestart leaves to the user
             throw new DotNetInstallException($"Failed to install .NET, got exit code: {exitCode}");
         }
     }
@@ -177,6 +178,7 @@ public class WindowsInstaller : PlatformInstallerBase
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool MoveFileEx(string lpExistingFileName, string? lpNewFileName, int dwFlags);
     private const int MOVEFILE_DELAY_UNTIL_REBOOT = 0x4;
+    private const int ERROR_SUCCESS_REBOOT_REQUIRED = 3010;
 
     public override void UnregisterInstallation(InstallationContext context)
     {
@@ -437,6 +439,9 @@ public class WindowsInstaller : PlatformInstallerBase
         try
         {
             Directory.Move(path, tempPath);
+            // A folder is only deleted at restart when it is empty, so its contents go first, the deepest first.
+            foreach (var entry in Directory.EnumerateFileSystemEntries(tempPath, "*", SearchOption.AllDirectories).Reverse())
+                MoveFileEx(entry, null, MOVEFILE_DELAY_UNTIL_REBOOT);
             MoveFileEx(tempPath, null, MOVEFILE_DELAY_UNTIL_REBOOT);
         }
         catch (Exception ex)
