@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Avalonia.Logging;
 
 namespace Keysight.SmartInstaller.Helpers;
@@ -17,6 +18,11 @@ public class ConsoleLogSink(bool verbose) : ILogSink
         Console.WriteLine(level >= LogEventLevel.Warning ? $"{level}: {messageTemplate}" : messageTemplate);
     }
 
+    /// <summary> Fills the template's placeholders, such as {Property}, with the values in their order. </summary>
     public void Log(LogEventLevel level, string area, object source, string messageTemplate, params object[] propertyValues)
-        => Log(level, area, source, messageTemplate);
+    {
+        var next = 0;
+        Log(level, area, source, Regex.Replace(messageTemplate, @"\{\w+\}",
+            placeholder => next < propertyValues.Length ? $"{propertyValues[next++]}" : placeholder.Value));
+    }
 }
